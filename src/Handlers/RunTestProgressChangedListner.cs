@@ -14,7 +14,6 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
     using Torritix.SupportAssist.Client.Utilities;
     using System.Collections.Generic;
     using System.Linq;
-    using Utility;
     using Torritix.SupportAssist.Client.IDiagXmlSchemaDefinition.Generated;
     using System.Linq.Expressions;
     using System.ComponentModel;
@@ -221,7 +220,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
 
                     Helper.ScanningData.DiagRunningInformation = diagsRunningInfo;
                     //Get RunTest progress result
-                    MessageResponse response = this.Helper.GetProgressResponse(Helper.ScanningData.DiagRunningInformation, currentProgress);
+                    MessageResponse response = this.Helper.GetProgressResponse(Helper.ScanningData.DiagRunningInformation, currentProgress, null);
 
                     response.Progress = currentProgress.Progress;
 
