@@ -24,8 +24,8 @@ namespace HardwareDiags.Tests
         public readonly NotificationManager Notifications = new();
         public readonly Agent Agent;
         public readonly Torritix.SupportAssist.Client.Plugin.HardwareDiags.HardwareDiags Plugin;
-        public readonly BlockingCollection<MessageResponse> Responses = new();
-        public readonly BlockingCollection<EventManagerArgs> Events = new();
+        public readonly ConcurrentQueue<MessageResponse> Responses = new();
+        public readonly ConcurrentQueue<EventManagerArgs> Events = new();
 
         public PluginHost(object? system = null)
         {
@@ -37,7 +37,7 @@ namespace HardwareDiags.Tests
             DataStore.InstallDetails.ProgramDataDir = Path.Combine(Folder, "ProgramData");
             DataStore.AppSettings[EAppSetting.ImportLanguage] = "en-US";
             Agent = new Agent(DataStore, Policy, new FileUpload(), Alerts, Notifications);
-            Agent.EventRaised += (_, e) => Events.Add(e);
+            Agent.EventRaised += (_, e) => Events.Enqueue(e);
             Plugin = new Torritix.SupportAssist.Client.Plugin.HardwareDiags.HardwareDiags(Agent);
             Plugin.OnStartPlugin();
             // Each host stands for a new engine session.
@@ -48,30 +48,68 @@ namespace HardwareDiags.Tests
         public static IHardwareScanDiagHelper ScanHelper
             => (IHardwareScanDiagHelper)Torritix.SupportAssist.Client.Plugin.HardwareDiags.HardwareDiags.DependencyContainer.GetService(typeof(IHardwareScanDiagHelper))!;
 
-        private void OnResponse(object? sender, MessageResponse response) => Responses.Add(response);
+        private void OnResponse(object? sender, MessageResponse response) => Responses.Enqueue(response);
 
         public static RequestDetails Request(ELaunchContext context = ELaunchContext.UI, EScanSource source = EScanSource.SupportAssistUI)
             => new() { RequestId = Guid.NewGuid().ToString(), LaunchContext = context, ScanSource = source };
 
-        /// <summary>The next response that matches, skipping the others; fails after the timeout.</summary>
-        public MessageResponse Next(Func<MessageResponse, bool> match, int seconds = 30)
+        /// <summary>The first response received that matches, waiting for it up to the timeout.</summary>
+        public MessageResponse WaitFor(Func<MessageResponse, bool> match, int seconds = 30)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (Responses.TryTake(out var response, Math.Max(0, (int)(deadline - DateTime.UtcNow).TotalMilliseconds)))
-            {
-                if (match(response)) return response;
-            }
-            throw new TimeoutException("No matching response");
+            MessageResponse? found = null;
+            Assert.True(SpinWait.SpinUntil(() => (found = Responses.FirstOrDefault(match)) != null, TimeSpan.FromSeconds(seconds)), "No matching response");
+            return found!;
         }
 
-        /// <summary>The final response of a run: 100% with its result or an error.</summary>
-        public MessageResponse NextFinal(int seconds = 30)
-            => Next(r => r.Progress == 100 && (r.ErrorDetails != null || r.ResponseData is not SystemInformation), seconds);
+        /// <summary>The final response to the request: 100% with its result or an error.</summary>
+        public MessageResponse Final(RequestDetails request, int seconds = 30)
+            => WaitFor(r => r.Progress == 100 && (r.ErrorDetails != null || r.ResponseData is not SystemInformation)
+                            && r.RequestDetails?.Any(d => d?.RequestId == request.RequestId) == true, seconds);
+
+        /// <summary>The error response that carries exactly this error.</summary>
+        public MessageResponse Error(ErrorDetails error, int seconds = 30) => WaitFor(r => r.ErrorDetails == error, seconds);
 
         public void Dispose()
         {
             Plugin.OnProgressChanged -= OnResponse;
             Directory.Delete(Folder, true);
         }
+    }
+}
+
+namespace HardwareDiags.Tests
+{
+    /// <summary>System-description files for the engine stand-in.</summary>
+    public static class TestSystem
+    {
+        /// <summary>A board holding a memory module, and a drive whose test gives diskResult.</summary>
+        public static Dictionary<string, object> Small(string diskResult = "failed") => new()
+        {
+            ["Tests"] = new[]
+            {
+                new { Key = "MemTest", Name = "Memory test", Guid = "6e0f8a52-0000-4000-8000-000000000001" },
+                new { Key = "DiskTest", Name = "Disk test", Guid = "6e0f8a52-0000-4000-8000-000000000002" }
+            },
+            ["Scripts"] = new[]
+            {
+                new { Key = "Quick", Tests = new[] { "MemTest", "DiskTest" } },
+                new { Key = "MemOnly", Tests = new[] { "MemTest" } }
+            },
+            ["Devices"] = new object[]
+            {
+                new
+                {
+                    Id = "BOARD", Name = "SystemBoard", Type = "Motherboard",
+                    Devices = new[] { new { Id = "MEM", Name = "MemoryModule", Type = "Memory", Tests = new { MemTest = new { Result = "passed" } } } }
+                },
+                new { Id = "DISK", Name = "HardDrive", Type = "Storage", Tests = new { DiskTest = new { Result = diskResult, ErrorCode = "2000-0142" } } }
+            }
+        };
+
+        public static List<SelectedDeviceInfo> Select(string script, params string[] deviceIds)
+            => deviceIds.Select(id => new SelectedDeviceInfo { ScriptFileName = script, DeviceId = id }).ToList();
+
+        public static RunTestRequest Run(RequestDetails request, string script, params string[] deviceIds)
+            => new() { RequestDetails = request, Language = "en-US", SelectedDevices = Select(script, deviceIds) };
     }
 }
