@@ -18,6 +18,9 @@ namespace HardwareDiags.Tests
     public sealed class PluginHost : IDisposable
     {
         public readonly string Folder = Directory.CreateTempSubdirectory("hwdiags-").FullName;
+
+        /// <summary>One program data folder for the test run: the plugin keeps the first it is told.</summary>
+        public static readonly string ProgramDataDir = Directory.CreateTempSubdirectory("hwdiags-programdata-").FullName;
         public readonly CentralDataStore DataStore = new();
         public readonly PolicyManager Policy = new();
         public readonly AlertManagement Alerts = new();
@@ -34,7 +37,7 @@ namespace HardwareDiags.Tests
             {
                 File.WriteAllText(ShimLayerInitialization.SystemFilePath, system as string ?? JsonSerializer.Serialize(system));
             }
-            DataStore.InstallDetails.ProgramDataDir = Path.Combine(Folder, "ProgramData");
+            DataStore.InstallDetails.ProgramDataDir = ProgramDataDir;
             DataStore.AppSettings[EAppSetting.ImportLanguage] = "en-US";
             Agent = new Agent(DataStore, Policy, new FileUpload(), Alerts, Notifications);
             Agent.EventRaised += (_, e) => Events.Enqueue(e);
