@@ -76,7 +76,7 @@ namespace Torritix.SupportAssist.Client.Diagnostics
                 _running?.Cancel();
                 _running = flow;
             }
-            Task.Run(() => Run(steps, router, flow.Token));
+            Task.Factory.StartNew(() => Run(steps, router, flow.Token), TaskCreationOptions.LongRunning);
         }
 
         public void SignalStepStatusChaged(string status)
@@ -102,8 +102,9 @@ namespace Torritix.SupportAssist.Client.Diagnostics
                         _stepSignals = signals;
                     }
                     Logger.Debug($"Flow step {step.Name} started");
-                    Task.Run(() => router.ProcessInternalRequest(step.Command))
-                        .ContinueWith(_ => signals.Add(HandlerReturned));
+                    // Handlers block on the engine, so each step gets a thread of its own.
+                    Task.Factory.StartNew(() => router.ProcessInternalRequest(step.Command), TaskCreationOptions.LongRunning)
+                        .ContinueWith(_ => signals.Add(HandlerReturned), TaskContinuationOptions.ExecuteSynchronously);
                     var reason = WaitForStepEnd(signals, step.TimeoutInSecs, flow);
                     if (reason != ECompletedReason.COMPLETED)
                     {

@@ -490,11 +490,13 @@ namespace Torritix.SupportAssist.Client.ShimLayer
     /// <summary>
     /// Runs the scripts' tests on the chosen devices (all devices for an empty id); each test takes
     /// TestDuration and gives the result the file names. A cancel stops the run, which then reports
-    /// its final progress with the running test and the script cancelled.
+    /// its final progress with the running test and the script cancelled. After its final progress
+    /// the engine takes CloseDuration to close the run before the call returns.
     /// </summary>
     public class ShimLayerRunDiagnostics : IShimLayerRunDiagnostics
     {
-        public static TimeSpan TestDuration { get; set; } = TimeSpan.FromMilliseconds(300);
+        private static readonly TimeSpan TestDuration = TimeSpan.FromMilliseconds(300);
+        private static readonly TimeSpan CloseDuration = TimeSpan.FromMilliseconds(100);
 
         public async Task RunScriptAsync(List<ScriptConfigArgument> scripts, IProgress<DiagnosticProgress> progress, DiagnosisArgs args, bool isTestMode, CancellationToken token)
         {
@@ -562,6 +564,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                     Duration = DateTimeOffset.Now - started
                 }
             });
+            await Task.Delay(CloseDuration);
         }
 
         private static Result Overall(IEnumerable<Result> results)
@@ -575,7 +578,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
     /// </summary>
     public class ShimLayerFullSysInfo : IShimLayerFullSysInfo
     {
-        public static TimeSpan DeviceDuration { get; set; } = TimeSpan.FromMilliseconds(100);
+        private static readonly TimeSpan DeviceDuration = TimeSpan.FromMilliseconds(100);
 
         public async Task<IEnumerable<FullSysInfo>> GetFullSysInfoAsync(bool includeTests, IProgress<int> progress, CancellationToken token)
         {
