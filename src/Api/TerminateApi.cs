@@ -80,6 +80,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             if (Helper.ScanningData.CancellationToken != null)
             {
                 Logger.Debug("Sending the cancel message to Idiag as part of terminate");
+                // Clears a signal left by an earlier run's final progress, so the wait below is for this run's.
+                Helper.ScanningData.FinalProgressReceived.Reset();
                 Helper.ScanningData.CancellationToken.Cancel();
                 // Waits up to 90 seconds for the final progress from the test, then continues even
                 // if none arrived.
