@@ -108,12 +108,9 @@ namespace Torritix.SupportAssist.Client.Host
     {
         private readonly ILogger Logger = LogManager.GetLogger(typeof(FileUpload));
 
-        public ConcurrentQueue<List<DebugLogsRequest>> Uploads { get; } = new();
-
         public Task UploadDebugLogsAsync(List<DebugLogsRequest> debugLogs)
         {
             Logger.Info("Debug logs upload: " + string.Join(", ", debugLogs.Select(l => l.LogType)));
-            Uploads.Enqueue(debugLogs);
             return Task.CompletedTask;
         }
     }
