@@ -60,7 +60,8 @@ namespace Torritix.SupportAssist.Client.Diagnostics
     public class FlowManager : IFlowManager
     {
         private const string HandlerReturned = "";
-        private static readonly string[] GoOn = { "Success", "Complete", "COMPLETED", "Close" };
+        private static readonly string[] GoOn = new[] { FlowStateSignalStatus.Success, FlowStateSignalStatus.Complete, FlowStateSignalStatus.COMPLETED, FlowStateSignalStatus.Close }
+            .Select(status => status.ToString()).ToArray();
         private readonly ILogger Logger = LogManager.GetLogger(typeof(FlowManager));
         private readonly object _gate = new();
         private CancellationTokenSource _running;

@@ -477,14 +477,11 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 .Select(g => new CommodityTestData
                 {
                     CategoryId = g.Key,
-                    Devices = g.Select(d => new DiagDeviceDefinition { DeviceItemId = d.Device.Id, Scripts = d.Scripts.Select(Definition).ToList() }).ToList()
+                    Devices = g.Select(d => new DiagDeviceDefinition { DeviceItemId = d.Device.Id, Scripts = d.Scripts.ToList<ScriptDefinition>() }).ToList()
                 }).ToList();
             progress?.Report(100);
-            return Task.FromResult(new DiagTopLevel { Scripts = file.Scripts.Select(Definition).ToList(), TestData = categories });
+            return Task.FromResult(new DiagTopLevel { Scripts = file.Scripts.ToList<ScriptDefinition>(), TestData = categories });
         }
-
-        private static ScriptDefinition Definition(ScriptFile script)
-            => new() { Key = script.Key, DurationEstimate = script.DurationEstimate, Interactive = script.Interactive };
     }
 
     /// <summary>
@@ -606,11 +603,7 @@ namespace Torritix.SupportAssist.Client.ShimLayer
                 new FullSysInfo
                 {
                     Devices = devices,
-                    TestsDetails = includeTests ? file.Tests.Select(t => new TestInfo
-                    {
-                        Index = ++testIndex, Guid = t.Guid, Name = t.Name, Description = t.Description, IsInteractive = t.IsInteractive,
-                        SupportedCapabilities = t.SupportedCapabilities, Parameters = t.Parameters
-                    }).ToList() : null,
+                    TestsDetails = includeTests ? file.Tests.Select(t => { t.Index = ++testIndex; return (TestInfo)t; }).ToList() : null,
                     OperatingSystemDetails = new OperatingSystemDetails { Softwares = NumberSoftware(file.Software, 0, ref softwareIndex) },
                     AlertDetails = file.Alerts.Select(a => new AlertDetails
                     {
