@@ -27,10 +27,7 @@ namespace Torritix.SupportAssist.Client.MessageRouter
             var handler = _serviceProvider.GetServices<IBaseHandler>()
                 .FirstOrDefault(h => h.GetType().Name == command.MessageId + "Api");
             if (handler == null)
-            {
-                Logger.Error($"No handler for {command.MessageId}/{command.Command}");
-                return;
-            }
+                throw new InvalidOperationException($"No handler for {command.MessageId}/{command.Command}");
             Logger.Debug($"Routing {command.MessageId}/{command.Command}");
             handler.Invoke(command);
         }

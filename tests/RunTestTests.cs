@@ -104,9 +104,11 @@ namespace HardwareDiags.Tests
 
             await host.Plugin.GetJobStatusAsync(new BaseCommand { MessageId = "CancelJob", Command = "CancelJob" });
             await host.Plugin.GetJobStatusAsync(null!);
+            await host.Plugin.GetJobStatusAsync(new BaseCommand { MessageId = "Nothing", Command = "Here" });
 
             Assert.NotNull(host.Error(HardwareDiagsErrorInfo.NoScanToCancel));
             Assert.NotNull(host.Error(HardwareDiagsErrorInfo.InvalidRequest));
+            Assert.NotNull(host.Error(HardwareDiagsErrorInfo.RequestProcessingError));
         }
 
         [Fact]
