@@ -21,7 +21,7 @@ namespace HardwareDiags.Tests
 
             await host.Plugin.TerminateAsync(Terminate(PluginHost.Request()));
 
-            Assert.True(SpinWait.SpinUntil(() => !host.Events.IsEmpty, 5000));
+            Assert.True(SpinWait.SpinUntil(() => !host.Events.IsEmpty && reasons.Count > 0, 5000));
             terminateHelper.OnSessionTerminated -= onTerminated;
             Assert.InRange(clock.Elapsed.TotalSeconds, 0.9, 4);
             Assert.Equal(("DisposeHardwareAgent", "DisposeHardwareDiags"), (host.Events.Single().EventName, host.Events.Single().Tag));
