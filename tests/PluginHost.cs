@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Torritix.Client.Framework.Common;
+using Torritix.SupportAssist.Client.Diagnostics;
 using Torritix.SupportAssist.Client.DomainModel;
 using Torritix.SupportAssist.Client.Host;
 using Torritix.SupportAssist.Client.Plugin.HardwareDiags;
@@ -29,6 +30,7 @@ namespace HardwareDiags.Tests
         public readonly Torritix.SupportAssist.Client.Plugin.HardwareDiags.HardwareDiags Plugin;
         public readonly ConcurrentQueue<MessageResponse> Responses = new();
         public readonly ConcurrentQueue<EventManagerArgs> Events = new();
+        private int responsesAtLastFlowEnd;
 
         public PluginHost(object? system = null)
         {
@@ -46,7 +48,13 @@ namespace HardwareDiags.Tests
             // Each host stands for a new engine session.
             ScanHelper.ScanningData.IsIdiagInitialized = false;
             Plugin.OnProgressChanged += OnResponse;
+            FlowManager.OnScanStatusChanged += OnFlowEnd;
         }
+
+        private static IFlowManager FlowManager
+            => (IFlowManager)Torritix.SupportAssist.Client.Plugin.HardwareDiags.HardwareDiags.DependencyContainer.GetService(typeof(IFlowManager))!;
+
+        private void OnFlowEnd(object? sender, FlowManagerReturnData end) => responsesAtLastFlowEnd = Responses.Count;
 
         public static IHardwareScanDiagHelper ScanHelper
             => (IHardwareScanDiagHelper)Torritix.SupportAssist.Client.Plugin.HardwareDiags.HardwareDiags.DependencyContainer.GetService(typeof(IHardwareScanDiagHelper))!;
@@ -74,6 +82,11 @@ namespace HardwareDiags.Tests
 
         public void Dispose()
         {
+            // The next test's plugin hears this engine too, so a test ends only when the flow of its
+            // last run result has ended.
+            var lastResult = Responses.ToList().FindLastIndex(r => r.Progress == 100 && r.ResponseData is DiagsRunningInformation);
+            SpinWait.SpinUntil(() => responsesAtLastFlowEnd > lastResult, TimeSpan.FromSeconds(10));
+            FlowManager.OnScanStatusChanged -= OnFlowEnd;
             Plugin.OnProgressChanged -= OnResponse;
             Directory.Delete(Folder, true);
         }

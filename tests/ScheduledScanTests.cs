@@ -6,9 +6,13 @@ namespace HardwareDiags.Tests
 {
     public class ScheduledScanTests
     {
-        private static PluginHost Host(string diskResult)
+        private static PluginHost Host(string diskResult, int spareModules = 0)
         {
-            var host = new PluginHost(TestSystem.Small(diskResult));
+            var system = TestSystem.Small(diskResult);
+            // Spare modules lengthen the scheduled run, so a request that comes late still finds it running.
+            system["Devices"] = ((object[])system["Devices"]).Concat(Enumerable.Range(1, spareModules)
+                .Select(i => new { Id = $"SPARE{i}", Name = "MemoryModule", Type = "Memory", Tests = new { MemTest = new { Result = "passed" } } })).ToArray();
+            var host = new PluginHost(system);
             host.Policy.HwDiagnosticScripts["DefaultScan"] = "Quick";
             return host;
         }
@@ -44,7 +48,7 @@ namespace HardwareDiags.Tests
         [Fact]
         public async Task UserRequestCancelsTheScheduledScanFirstThenRuns()
         {
-            using var host = Host("passed");
+            using var host = Host("passed", spareModules: 10);
             var scheduled = host.Plugin.RunTestAsync();
             host.WaitFor(r => r.ResponseData is DiagsRunningInformation && r.Progress < 100);
             var request = PluginHost.Request();
