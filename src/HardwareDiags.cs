@@ -195,9 +195,9 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         {
             return Task.Run(() =>
             {
-                // The shared static lock processes system-info and run-test requests one at a
-                // time. A request waiting in EnumerationRunning holds it for up to the
-                // parallel-scan timeout.
+                // The shared static lock processes system-info, run-test, full-sys-info, app-crash
+                // and BSOD requests one at a time. A request waiting in EnumerationRunning holds it
+                // for up to the parallel-scan timeout.
                 lock (_requestSyncObj)
                 {
                     Logger.Debug("Enumeration request Input : " + JsonSerializer.Serialize(systemInfoRequest));
@@ -304,7 +304,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             return Task.Run(() =>
             {
                 this.Logger.Debug("Generate FullSysInfo request Input : " + JsonSerializer.Serialize(request));
-                ProcessFullSysInfo(request);
+                lock (_requestSyncObj)
+                {
+                    ProcessFullSysInfo(request);
+                }
             });
         }
 
@@ -326,7 +329,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                     Command = HardwareDiagsCommandTable.GetAppCrashDetailsCommand.Command,
                     Arguments = commandArgs
                 };
-                ExecuteGetAppCrash(appCrashCommand);
+                lock (_requestSyncObj)
+                {
+                    ExecuteGetAppCrash(appCrashCommand);
+                }
             });
         }
 
@@ -346,7 +352,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                     Arguments = arguments
                 };
 
-                ProcessBsodCallRequest(command);
+                lock (_requestSyncObj)
+                {
+                    ProcessBsodCallRequest(command);
+                }
             });
         }
 
@@ -439,7 +448,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                         ResponseData = enumerationDataCache,
                         Progress = 100,
                         ErrorDetails = null,
-                        RequestDetails = ScanHelper.ScanningData.RequestSources
+                        RequestDetails = new List<RequestDetails> { ((SystemInfoRequest)request.Arguments!).RequestDetails }
                     };
                     ResponseHandler!.SendProgressMessage(response);
 
@@ -582,10 +591,11 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 // then core service will start the timer again.
                 StopTerminationIfAlreadyTriggered();
                 // Validation happens before the running-scan checks, so a malformed cancel is
-                // reported as invalid even when nothing is running.
+                // reported as invalid even when nothing is running. A refused cancel leaves a
+                // running scan tracked.
                 if (!HardwareDiagsPluginUtility.IsValidCancelJobRequest(request))
                 {
-                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.InvalidCancelJobCommand, new List<RequestDetails> { cancelArgs!.Request }, true);
+                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.InvalidCancelJobCommand, new List<RequestDetails> { cancelArgs!.Request }, false);
                     return;
                 }
                 if (ScanHelper.ScanningData.ScanRequest == null)
@@ -596,7 +606,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 // Only a request that is currently a listener of the running scan may cancel it.
                 if (!HardwareDiagsPluginUtility.IsCancelRequestSourceIsPartofListner(ScanHelper.ScanningData.RequestSources, cancelArgs!.Request))
                 {
-                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.InvalidCancelScanRequest, new List<RequestDetails> { cancelArgs!.Request }, true);
+                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.InvalidCancelScanRequest, new List<RequestDetails> { cancelArgs!.Request }, false);
                     return;
                 }
                 this.Logger.Info("processing received request for MessageId:" + request.MessageId + " and Command:" + request.Command);
@@ -639,7 +649,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             {
                 // Raise error event
                 HardwareDiagsErrorInfo.RequestProcessingError.Description = string.Format(HardwareDiagsErrorInfo.RequestProcessingError.Description, request.MessageId);
-                RaiseScanErrorEvent(HardwareDiagsErrorInfo.RequestProcessingError, null, true);
+                RaiseScanErrorEvent(HardwareDiagsErrorInfo.RequestProcessingError, null, false);
                 this.Logger.Error($"Exception occurred while running GetJobStatus: {ex.Message}");
             }
         }
@@ -884,11 +894,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                     return;
                 }
 
-                // Validation comes before ScanRequest is set. This failure carries no request
-                // details, so it goes to the listeners of the previous scan.
+                // Validation comes before ScanRequest is set. The error goes to the BSOD requester.
                 if (!HardwareDiagsPluginUtility.IsValidBSODRequest(request))
                 {
-                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.InvalidBSODRequest);
+                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.InvalidBSODRequest, new List<RequestDetails> { bsodArgs!.RequestDetails });
                     return;
                 }
 
@@ -974,12 +983,13 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 runningScheduleScanReq = ScanHelper.ScanningData.RequestSources!.FirstOrDefault(x => x.LaunchContext == ELaunchContext.Schedule);
                 // Init cancellation call
                 Logger.Info("Trying to cancel the running schedule scan");
+                // The event exists before the cancel is sent, so a quick 100% reply is not missed.
+                ScheduleScanCancellerEvent = new AutoResetEvent(false);
                 // The cancel is sent through the public CancelJobAsync, which does not take
                 // _requestSyncObj. This lets it run while the calling request still holds that
                 // lock and blocks on ScheduleScanCancellerEvent below.
                 _ = Task.Run(() => { return CancelJobAsync(runningScheduleScanReq!); });
                 //wait ScheduleScanCancellerEventTimeout SECONDS for schedule scan cancellation signal
-                ScheduleScanCancellerEvent = new AutoResetEvent(false);
                 // Wait here until it has been set
                 isCancellationSuccess = ScheduleScanCancellerEvent.WaitOne(TimeSpan.FromSeconds(ScheduleScanCancellerEventTimeout));
 
@@ -1097,10 +1107,9 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             // This command carries no Arguments. The requester is known only through
             // RequestSources.
             ScanHelper.ScanningData.ScanRequest = command;
-            if (ScanHelper.ScanningData.RequestSources == null)
-                ScanHelper.ScanningData.RequestSources = new List<RequestDetails>();
-            // Unlike the other entry points, this appends to RequestSources rather than replacing
-            // it. Listeners from an earlier scan are therefore notified as well.
+            // As at the other entry points, RequestSources is replaced, so only this requester is
+            // notified.
+            ScanHelper.ScanningData.RequestSources = new List<RequestDetails>();
             ScanHelper.ScanningData.RequestSources.Add(new RequestDetails()
             {
                 RequestId = request.RequestDetails.RequestId,
@@ -1121,6 +1130,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 Logger.Info("Hardware Scan has been started.");
                 //Populate scan state object
                 diagsRunningInformation = null;
+                // Drops a signal that no wait took, such as the one a failure below leaves.
+                waitForScanComplete.Reset();
 
                 var language = ScanHelper.DataStore.GetAppSettingsValueAsync(EAppSetting.ImportLanguage).ConfigureAwait(false).GetAwaiter().GetResult();
                 var defaultHardwareScanScript = ScanHelper.PolicyManager.GetHwDiagnosticScriptsAsync("DefaultScan").ConfigureAwait(false).GetAwaiter().GetResult();

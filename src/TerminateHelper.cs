@@ -17,6 +17,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
     {
         private readonly ILogger Logger = LogManager.GetLogger(typeof(TerminateHelper));
         private System.Timers.Timer _stepTimer;
+        private readonly object _timerLock = new object();
         private IHardwareScanDiagHelper Helper { get; set; }
 
         public event EventHandler<TerminateReason> OnSessionTerminated;
@@ -65,19 +66,22 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         }
 
         /// <summary>
-        /// Unhooking and disposing means a stopped timer cannot raise the dispose event later; null
-        /// guards repeat calls.
+        /// Unhooking and disposing means a stopped timer cannot raise the dispose event later; the
+        /// lock and the null check guard repeat and concurrent calls.
         /// </summary>
         private void StopTimer()
         {
             Logger.Debug("Stopping Terminate agent timer");
-            if (_stepTimer != null)
+            lock (_timerLock)
             {
-                _stepTimer.Enabled = false;
-                _stepTimer.Stop();
-                _stepTimer.Elapsed -= OnTimerElapsed;
-                _stepTimer.Dispose();
-                _stepTimer = null;
+                if (_stepTimer != null)
+                {
+                    _stepTimer.Enabled = false;
+                    _stepTimer.Stop();
+                    _stepTimer.Elapsed -= OnTimerElapsed;
+                    _stepTimer.Dispose();
+                    _stepTimer = null;
+                }
             }
         }
 

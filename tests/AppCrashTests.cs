@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Torritix.SupportAssist.Client.DomainModel;
 using Torritix.SupportAssist.Client.Plugin.HardwareDiags;
@@ -46,6 +47,25 @@ namespace HardwareDiags.Tests
             await host.Plugin.GetAppCrashAsync(new GetAppCrashRequest { RequestDetails = request });
 
             host.Final(request);
+            Assert.Equal("Crash 1", Assert.Single(Assert.Single(host.DataStore.AppCrashes).Events).EventTitle);
+        }
+
+        [Fact]
+        public async Task EngineStepWithoutRequestSearchesTheLastSevenDaysInADayFirstCulture()
+        {
+            using var host = Host(DateTime.Now.AddDays(-10), DateTime.Now.AddDays(-3));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                await host.Plugin.GetJobStatusAsync(new BaseCommand { MessageId = "SystemHistory", Command = "GetAppCrashInfo" });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            host.WaitFor(r => r.ResponseData is SystemHistoryResponse);
             Assert.Equal("Crash 1", Assert.Single(Assert.Single(host.DataStore.AppCrashes).Events).EventTitle);
         }
 

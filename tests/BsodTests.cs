@@ -44,6 +44,23 @@ namespace HardwareDiags.Tests
         }
 
         [Fact]
+        public async Task RequestsWaitingOnARunningScanAreEachAnswered()
+        {
+            using var host = Host(BlueScreen(1, "MemOnly"));
+            await host.Plugin.RunTestAsync(TestSystem.Run(PluginHost.Request(), "Quick", "MEM", "DISK"));
+            host.WaitFor(r => r.ResponseData is DiagsRunningInformation);
+            var bsod = PluginHost.Request();
+            var appCrash = PluginHost.Request();
+
+            var calls = Task.WhenAll(host.Plugin.BSODCallAsync(new BsodRequest { RequestDetails = bsod, Language = "en-US" }),
+                host.Plugin.GetAppCrashAsync(new GetAppCrashRequest { RequestDetails = appCrash }));
+
+            Assert.IsType<SystemHistoryResponse>(host.Final(appCrash).ResponseData);
+            Assert.IsType<DiagsRunningInformation>(host.Final(bsod).ResponseData);
+            await calls;
+        }
+
+        [Fact]
         public async Task RequestWithoutRequestDetailsAnswersInvalidBsodRequest()
         {
             using var host = Host();

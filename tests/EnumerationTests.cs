@@ -34,6 +34,22 @@ namespace HardwareDiags.Tests
         }
 
         [Fact]
+        public async Task RequestWhileATestRunsGetsTheCachedAnswer()
+        {
+            using var host = new PluginHost(TestSystem.Small());
+            var running = PluginHost.Request();
+            await host.Plugin.RunTestAsync(TestSystem.Run(running, "Quick", "MEM", "DISK"));
+            host.WaitFor(r => r.ResponseData is DiagsRunningInformation);
+            var request = PluginHost.Request();
+
+            await host.Plugin.GetSystemInfoAsync(new SystemInfoRequest { RequestDetails = request, Language = "en-US" });
+
+            var cached = host.WaitFor(r => r.ResponseData is SystemInformation && r.RequestDetails.Any(d => d?.RequestId == request.RequestId));
+            Assert.Equal(100, cached.Progress);
+            Assert.Null(host.Final(running).ErrorDetails);
+        }
+
+        [Fact]
         public async Task RequestWithoutRequestIdAnswersInvalidRequest()
         {
             using var host = new PluginHost(TestSystem.Small());

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Torritix.Client.Framework.Common;
+using Torritix.SupportAssist.Client.AgentContracts;
 using Torritix.SupportAssist.Client.Diagnostics;
 using Torritix.SupportAssist.Client.DomainModel;
 using Torritix.SupportAssist.Client.Host;
@@ -32,7 +33,7 @@ namespace HardwareDiags.Tests
         public readonly ConcurrentQueue<EventManagerArgs> Events = new();
         private int responsesAtLastFlowEnd;
 
-        public PluginHost(object? system = null)
+        public PluginHost(object? system = null, IPolicyManager? policy = null)
         {
             ShimLayerInitialization.SystemFilePath = Path.Combine(Folder, "system.json");
             if (system != null)
@@ -41,7 +42,7 @@ namespace HardwareDiags.Tests
             }
             DataStore.InstallDetails.ProgramDataDir = ProgramDataDir;
             DataStore.AppSettings[EAppSetting.ImportLanguage] = "en-US";
-            Agent = new Agent(DataStore, Policy, new FileUpload(), Alerts, Notifications);
+            Agent = new Agent(DataStore, policy ?? Policy, new FileUpload(), Alerts, Notifications);
             Agent.EventRaised += (_, e) => Events.Enqueue(e);
             Plugin = new Torritix.SupportAssist.Client.Plugin.HardwareDiags.HardwareDiags(Agent);
             Plugin.OnStartPlugin();
@@ -95,6 +96,17 @@ namespace HardwareDiags.Tests
 
 namespace HardwareDiags.Tests
 {
+    /// <summary>A policy manager whose server cannot be reached until Online is set.</summary>
+    public sealed class UnreachablePolicyManager : IPolicyManager
+    {
+        public PolicyManager? Online;
+
+        public Task<string> GetHwDiagnosticScriptsAsync(string scanType)
+            => Online?.GetHwDiagnosticScriptsAsync(scanType) ?? throw new HttpRequestException("policy server unreachable");
+
+        public Task UpdateConfigurationFilesAsync() => Online?.UpdateConfigurationFilesAsync() ?? throw new HttpRequestException("policy server unreachable");
+    }
+
     /// <summary>System-description files for the engine stand-in.</summary>
     public static class TestSystem
     {

@@ -28,6 +28,32 @@ namespace HardwareDiags.Tests
         }
 
         [Fact]
+        public async Task ResultOfADeviceWithoutIdIsWrittenToTheResultsFile()
+        {
+            var system = TestSystem.Small();
+            system["Devices"] = ((object[])system["Devices"]).Append(new { Name = "MemoryModule", Type = "Memory", Tests = new { MemTest = new { Result = "passed" } } }).ToArray();
+            using var host = new PluginHost(system);
+            var request = PluginHost.Request();
+
+            await host.Plugin.RunTestAsync(TestSystem.Run(request, "MemOnly", ""));
+
+            var info = Assert.IsType<DiagsRunningInformation>(host.Final(request).ResponseData);
+            var log = RunTestProgressChangedListner.ReadDiagInfo(info.Scripts.FullResultsLocation);
+            Assert.Equal(2, log.DiagInfo.Single().TestRun.Length);
+        }
+
+        [Fact]
+        public async Task UnknownScriptAnswersInvalidScriptConfigurationThoughTheRefreshFails()
+        {
+            using var host = new PluginHost(TestSystem.Small(), new UnreachablePolicyManager());
+            var request = PluginHost.Request();
+
+            await host.Plugin.RunTestAsync(TestSystem.Run(request, "NoSuchScript", "MEM"));
+
+            Assert.Same(HardwareDiagsErrorInfo.InvalidScriptConfiguration, host.Final(request).ErrorDetails);
+        }
+
+        [Fact]
         public async Task SameRequestWhileRunningJoinsTheRunningScan()
         {
             using var host = new PluginHost(TestSystem.Small());
@@ -88,6 +114,9 @@ namespace HardwareDiags.Tests
             host.WaitFor(IsRunProgress);
             var stranger = PluginHost.Request();
             await host.Plugin.CancelJobAsync(stranger);
+            // The refused cancel leaves the scan running, so the stranger's own run is refused.
+            await host.Plugin.RunTestAsync(TestSystem.Run(stranger, "MemOnly", "MEM"));
+            Assert.Equal(stranger.RequestId, host.Error(HardwareDiagsErrorInfo.UserScanInProgress).RequestDetails.Single().RequestId);
             await host.Plugin.CancelJobAsync(new RequestDetails { RequestId = "" });
             await host.Plugin.CancelJobAsync(null!);
 

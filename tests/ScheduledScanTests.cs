@@ -1,4 +1,5 @@
 using Torritix.SupportAssist.Client.DomainModel;
+using Torritix.SupportAssist.Client.Host;
 using Torritix.SupportAssist.Client.Plugin.HardwareDiags;
 using Xunit;
 
@@ -43,6 +44,19 @@ namespace HardwareDiags.Tests
             Assert.Empty(host.Alerts.Alerts);
             Assert.Empty(host.Notifications.Notifications);
             Assert.Single(host.DataStore.ScanHistory);
+        }
+
+        [Fact]
+        public async Task ScanAfterOneWhosePolicyWasUnreachableWaitsForItsResult()
+        {
+            var policy = new UnreachablePolicyManager();
+            using var host = new PluginHost(TestSystem.Small(), policy);
+            Assert.Null(await host.Plugin.RunTestAsync());
+
+            policy.Online = new PolicyManager();
+            policy.Online.HwDiagnosticScripts["DefaultScan"] = "Quick";
+
+            Assert.Equal("FAIL", (await host.Plugin.RunTestAsync())?.Scripts.ResultKey);
         }
 
         [Fact]

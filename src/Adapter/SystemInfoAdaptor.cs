@@ -134,13 +134,14 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Adapter
             catch (Exception ex)
             {
                 Logger.Error("Error occurred while creating filtered sysInfo file " + ex.Message + " " + ex.StackTrace);
+                filePath = "";
             }
             return filePath;
         }
 
         /// <summary>
-        /// Overwrites any existing file; write errors are logged and swallowed, so the caller still
-        /// returns the path.
+        /// Overwrites any existing file; write errors are logged and passed on, so the caller
+        /// returns an empty string.
         /// </summary>
         private static void WriteFilteredSysInfoFile(string filePath, DiagLog diaglog)
         {
@@ -155,6 +156,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Adapter
             catch (Exception ex)
             {
                 Logger.Error("Error occurred while writing filtered system info file: " + ex.Message);
+                throw;
             }
             finally
             {

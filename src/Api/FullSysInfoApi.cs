@@ -35,9 +35,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         private readonly IShimLayerFullSysInfo _shimLayerFullSysInfo;
         private readonly ILogger Logger = LogManager.GetLogger(typeof(FullSysInfoApi));
         /// <summary>
-        /// These collections are filled by the recursive flatteners and are never cleared, so a
-        /// second GetFullSysInfo on the same instance appends to the previous run's devices, tests,
-        /// software and alerts.
+        /// These collections are filled by the recursive flatteners and cleared at the start of
+        /// each run, so a second GetFullSysInfo on the same instance starts empty.
         /// </summary>
         private readonly List<FullEnumerationData> DeviceData = new List<FullEnumerationData>();
         private readonly List<Tests> Tests = new List<Tests>();
@@ -179,13 +178,16 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             if (!(fullSysInfo == null || !fullSysInfo.Any()))
             {
                 FullSysInfo sas = new FullSysInfo();
+                DeviceData.Clear();
+                Tests.Clear();
+                Softwares.Clear();
+                Alerts.Clear();
                 // Only the first shim result is flattened. Any further entries appear in the raw
                 // file only.
                 GetTestData(fullSysInfo.FirstOrDefault()?.TestsDetails);
                 GetDeviceFlatDetails(fullSysInfo.FirstOrDefault()?.Devices);
-                // The ?. reaches only the first element, so a first entry whose
-                // OperatingSystemDetails is null throws here.
-                GetOperatingSystem(fullSysInfo.FirstOrDefault()?.OperatingSystemDetails.Softwares);
+                // A first entry without OperatingSystemDetails gives no software.
+                GetOperatingSystem(fullSysInfo.FirstOrDefault()?.OperatingSystemDetails?.Softwares);
                 GetAlertDetails(fullSysInfo.FirstOrDefault()?.AlertDetails);
                 sas.SchemaVersion = "1.0";
                 sas.Devices = DeviceData;
@@ -396,15 +398,14 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         private static SortedDictionary<string, string> GetAlertData(List<KeyValue> keyValues)
         {
             SortedDictionary<string, string> alertData = new SortedDictionary<string, string>();
-            // A null keyValues list throws here, because the caller passes KeyValues straight
-            // through without a null check.
-            foreach (KeyValue keyValue in keyValues)
+            // A null keyValues list gives empty alert data.
+            foreach (KeyValue keyValue in keyValues ?? new List<KeyValue>())
             {
                 if (keyValue.Value != null && keyValue.Value.Count > 0)
                 {
-                    // Only the first value of each key is kept. SortedDictionary.Add throws on a
-                    // duplicate key, which then ends up in the Invoke catch and fails the flow.
-                    alertData.Add(keyValue.Key, keyValue.Value[0]);
+                    // Only the first value of each key is kept, and of a key given twice, its
+                    // first entry.
+                    alertData.TryAdd(keyValue.Key, keyValue.Value[0]);
                 }
             }
             return alertData;

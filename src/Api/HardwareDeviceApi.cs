@@ -220,12 +220,17 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                 Logger.Error("Error occurred while enumerating device with error code." + ex.ErrorCode.ToString());
                 var errorDetails = this.Helper.MapShimErrorCode(ex.ErrorCode);
                 ResponseHandler.SendErrorMessageToInternalClient(this.Helper.ScanningData.ScanRequest, errorDetails, this.Helper.ScanningData.RequestSources);
+                if (ex.ErrorCode != ShimErrorCode.USER_ABORTED)
+                {
+                    this.Helper.ScanningData.CancellationToken = null;
+                }
                 FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.NOTCOMPLETED.ToString());
                 this.Helper.UploadDebugLogsOnFailure();
             }
             catch (Exception ex)
             {
                 Logger.Error("Exception occurred in GetSysInfoFromShimLayer : " + ex.Message);
+                this.Helper.ScanningData.CancellationToken = null;
                 ResponseHandler.SendErrorMessageToInternalClient(this.Helper.ScanningData.ScanRequest, HardwareDiagsErrorInfo.EnumerationInvocationFailed, this.Helper.ScanningData.RequestSources);
                 FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.NOTCOMPLETED.ToString());
                 this.Helper.UploadDebugLogsOnFailure();

@@ -61,7 +61,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             catch (ShimException ex)
             {
                 Logger.Error("Error Occurred at shimlayer while Running the test, ErrorCode :" + ex.ErrorCode.ToString()
-                    + " Message : " + typeof(ShimErrorCode)?.GetMember(ex.ErrorCode.ToString())?.FirstOrDefault()?.GetCustomAttribute<DescriptionAttribute>()?.ToString());
+                    + " Message : " + typeof(ShimErrorCode)?.GetMember(ex.ErrorCode.ToString())?.FirstOrDefault()?.GetCustomAttribute<DescriptionAttribute>()?.Description);
                 // Stale inventory is dropped and the whole flow is rebuilt, so it includes the
                 // fetch steps again. It runs on a worker thread so this catch block returns first.
                 if (ex.ErrorCode == ShimErrorCode.StaleSystemInformationData)
@@ -75,8 +75,16 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                 else if(ex.ErrorCode == ShimErrorCode.InvalidScriptConfiguration)
                 {
                     // The configuration files are refreshed before the failure is reported, so a
-                    // later run can pass the hash check. The step still fails.
-                    Helper.PolicyManager.UpdateConfigurationFilesAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                    // later run can pass the hash check. The step fails whether or not the refresh
+                    // does.
+                    try
+                    {
+                        Helper.PolicyManager.UpdateConfigurationFilesAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                    }
+                    catch (Exception updateException)
+                    {
+                        Logger.Error("Error while updating the configuration files: " + updateException.Message);
+                    }
                     Logger.Error("Error while validating hash values: " + ex.Message);
                     ResponseHandler.SendErrorMessageToInternalClient(Helper.ScanningData.ScanRequest, HardwareDiagsErrorInfo.InvalidScriptConfiguration, Helper.ScanningData.RequestSources);
                     FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.Failed.ToString());

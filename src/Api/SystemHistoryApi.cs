@@ -96,9 +96,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             {
                 GetAppCrashRequest getAppCrashRequest = message.Arguments as GetAppCrashRequest;
                 // When no start time is given, the search covers the last 7 days. The default is
-                // written in the invariant culture but parsed by Convert.ToDateTime with the
-                // current culture.
-                var result = _shimLayerAppCrash.GetAppCrashInfoAsync(Convert.ToDateTime((getAppCrashRequest != null && !string.IsNullOrEmpty(getAppCrashRequest.SearchFromDateTime)) ? getAppCrashRequest.SearchFromDateTime : DateTime.Now.AddDays(-7).ToString(CultureInfo.InvariantCulture))).ConfigureAwait(false).GetAwaiter().GetResult();
+                // written and parsed by Convert.ToDateTime in the current culture.
+                var result = _shimLayerAppCrash.GetAppCrashInfoAsync(Convert.ToDateTime((getAppCrashRequest != null && !string.IsNullOrEmpty(getAppCrashRequest.SearchFromDateTime)) ? getAppCrashRequest.SearchFromDateTime : DateTime.Now.AddDays(-7).ToString(CultureInfo.CurrentCulture))).ConfigureAwait(false).GetAwaiter().GetResult();
                 if (result != null)
                 {
                     Logger.Debug("AppCrash response got from shimlayer");
@@ -120,7 +119,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                     return;
                 }
 
-                ((ICentralDataStore)Helper.DataStore).SaveAppCrashDetailsAsync(appcrashDetails);
+                ((ICentralDataStore)Helper.DataStore).SaveAppCrashDetailsAsync(appcrashDetails).ConfigureAwait(false).GetAwaiter().GetResult();
                 Logger.Info("Data saved for SaveAppCrashDetails");
                 CreateSystemHistoryActivityLogs(null, appcrashDetails, ESystemScan.AppCrashError.ToString(), "AppCrashDetails", "AppCrash_", Helper.DataStore);
                 

@@ -167,14 +167,15 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Data
         }
 
         /// <summary>
-        /// Reads ScanRequest twice through separate locks, so a concurrent set between the reads
-        /// can make the two checks see different requests.
+        /// Reads ScanRequest once, so a concurrent set cannot make the checks see different
+        /// requests.
         /// </summary>
         public bool IsEnumerationRequested
         {
             get
             {
-                return ScanRequest != null && ScanRequest.MessageId.Equals(HardwareDiagsCommandTable.DoEnumerationCommand.MessageID) && ScanRequest.Command.Equals(HardwareDiagsCommandTable.DoEnumerationCommand.Command);
+                var scanRequest = ScanRequest;
+                return scanRequest != null && scanRequest.MessageId.Equals(HardwareDiagsCommandTable.DoEnumerationCommand.MessageID) && scanRequest.Command.Equals(HardwareDiagsCommandTable.DoEnumerationCommand.Command);
             }
         }
 

@@ -273,6 +273,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
                         ResponseHandler.SendErrorMessageToInternalClient(Helper.ScanningData.ScanRequest, HardwareDiagsErrorInfo.DiagProgressProcessingFailed, Helper.ScanningData.RequestSources);
                         Logger.Debug("setting flow step to error in run test response.");
                         FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.StepError.ToString());
+                        lastPrgoress = -1;
                         Helper.ScanningData.RequestSources = null;
                         Helper.ScanningData.ScanRequest = null;
                         Helper.UploadDebugLogsOnFailure();
@@ -427,8 +428,9 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
                     var devInfo = String.IsNullOrEmpty(deviceId) ? GetDeviceInfo(t.TestName) : GetDevice(deviceId);
                     DeviceType device = new DeviceType();
                     device.Name = devInfo?.Name;
-                    // GetValueOrDefault gives 0 for an id that is not mapped.
-                    device.index = this.Helper.DeviceIndexMapping.GetValueOrDefault(deviceId);
+                    // A result without a device id gets index 0, and GetValueOrDefault gives 0 for
+                    // an id that is not mapped.
+                    device.index = string.IsNullOrEmpty(deviceId) ? 0 : this.Helper.DeviceIndexMapping.GetValueOrDefault(deviceId);
                     DeviceTypeDescription deviceTypeDes = new DeviceTypeDescription();
                     deviceTypeDes.Value = devInfo?.Description;
                     device.Description = deviceTypeDes;
@@ -523,7 +525,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
             {
                 XmlSerializer s = new XmlSerializer(typeof(DiagLog));
                 // The false argument overwrites any earlier results file instead of appending to
-                // it. Errors are only logged, so the caller still returns the path.
+                // it. Errors are logged and passed on, so the caller reports an empty path.
                 sw = new StreamWriter(filePath, false);
                 s.Serialize(sw, diaglog);
                 sw.Close();
@@ -531,6 +533,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
             catch (Exception ex)
             {
                 Logger.Error("Error occurred while writing filtered system info file: " + ex.Message);
+                throw;
             }
             finally
             {

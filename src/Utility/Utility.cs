@@ -39,7 +39,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Utility
                         }
                     }
                     // The file is read and parsed on every call, with no caching.
-                    var idiag = JsonSerializer.Deserialize<JsonDocument>(File.ReadAllText(idiagJsonFile));
+                    using var idiag = JsonSerializer.Deserialize<JsonDocument>(File.ReadAllText(idiagJsonFile));
                     if (idiag != null)
                     {
                         if (idiag.RootElement.TryGetProperty(key, out JsonElement value))
