@@ -201,10 +201,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 lock (_requestSyncObj)
                 {
                     Logger.Debug("Enumeration request Input : " + JsonSerializer.Serialize(systemInfoRequest));
-                    var validatedRequesForEnumeration = HardwareDiagsPluginUtility.ValidateAndFormEnumerationRequest(systemInfoRequest);
-                    if (ProceedRequest(validatedRequesForEnumeration))
+                    var validatedRequestForEnumeration = HardwareDiagsPluginUtility.ValidateAndFormEnumerationRequest(systemInfoRequest);
+                    if (ProceedRequest(validatedRequestForEnumeration))
                     {
-                        RunGetSystemInfo(validatedRequesForEnumeration!);
+                        RunGetSystemInfo(validatedRequestForEnumeration!);
                     }
                 }
             });
@@ -239,11 +239,11 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             // Resetting the field first keeps a previous scan's result from being returned if this
             // run fails.
             diagsRunningInformation = null;
-            await Task.Run((Action)(() =>
+            await Task.Run(() =>
             {
                 Logger.Debug($"Running Hardware scan by scan source : {EScanSource.SupportAssist}");
                 diagsRunningInformation = RunHardwareScan();
-            }));
+            });
             return diagsRunningInformation;
         }
 
@@ -339,12 +339,12 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         /// <summary>
         /// Launch BSOD diagnosis from SupportAssist UI
         /// </summary>
-        public Task BSODCallAsync(BsodRequest bSODRequest)
+        public Task BSODCallAsync(BsodRequest bsodRequest)
         {
             return Task.Run(() =>
             {
-                this.Logger.Debug("Bsod request Input : " + JsonSerializer.Serialize(bSODRequest));
-                BsodRequestArgs arguments = new BsodRequestArgs(bSODRequest);
+                this.Logger.Debug("Bsod request Input : " + JsonSerializer.Serialize(bsodRequest));
+                BsodRequestArgs arguments = new BsodRequestArgs(bsodRequest);
                 BaseCommand command = new BaseCommand
                 {
                     MessageId = HardwareDiagsCommandTable.BSODCallCommand.MessageID,
@@ -503,12 +503,12 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                     }
                 }
 
-                // Waits for any running scan to finish. flusScanData is false so that the other
+                // Waits for any running scan to finish. flushScanData is false so that the other
                 // scan's ScanRequest is kept.
                 if (!EnumerationRunning())
                 {
                     this.Logger.Error("Failed to start RunTest");
-                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.EnumerationRequestRunning, new List<RequestDetails> { runTestRequestWrapper!.RequestDetails }, flusScanData: false);
+                    RaiseScanErrorEvent(HardwareDiagsErrorInfo.EnumerationRequestRunning, new List<RequestDetails> { runTestRequestWrapper!.RequestDetails }, flushScanData: false);
                     return;
                 }
 
@@ -703,7 +703,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             {
                 ScanHelper.ScanningData.RecentResponseData = progressMessage;
                 //Raise event
-                RaisePrgressChangeEvent(progressMessage);
+                RaiseProgressChangeEvent(progressMessage);
                 // Any 100% progress message counts as the end of the cancelled schedule scan while
                 // a cancellation is being awaited. This includes an error response raised by
                 // RaiseScanErrorEvent, because those also carry Progress = 100.
@@ -719,16 +719,16 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         /// <summary>
         /// Raise Progress change event
         /// </summary>
-        /// <param name="progressMesage">Progress message</param>
-        private void RaisePrgressChangeEvent(MessageResponse progressMesage)
+        /// <param name="progressMessage">Progress message</param>
+        private void RaiseProgressChangeEvent(MessageResponse progressMessage)
         {
             // Subscribers are invoked on a pool thread, so a slow handler cannot hold _syncObject
             // or stall the response handler. Because of this, the order of delivery between
             // messages is not guaranteed.
             _ = Task.Run(() =>
             {
-                Logger.Debug("Scan Progress event raised with:" + progressMesage?.Progress);
-                OnProgressChanged?.Invoke(this, progressMesage!);
+                Logger.Debug("Scan Progress event raised with:" + progressMessage?.Progress);
+                OnProgressChanged?.Invoke(this, progressMessage!);
             });
         }
 
@@ -737,8 +737,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         /// </summary>
         /// <param name="errorInfo">Error info</param>
         /// <param name="requestDetails">optinal arg- process request details</param>
-        /// <param name="flusScanData">optinal arg- to flush the latest scan data of script, default is true</param>
-        private void RaiseScanErrorEvent(ErrorInfo errorInfo, List<RequestDetails>? requestDetails = null, bool flusScanData = true)
+        /// <param name="flushScanData">optinal arg- to flush the latest scan data of script, default is true</param>
+        private void RaiseScanErrorEvent(ErrorInfo errorInfo, List<RequestDetails>? requestDetails = null, bool flushScanData = true)
         {
             MessageResponse? response = null;
             lock (_syncObject)
@@ -762,11 +762,11 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             // Clearing ScanRequest marks the plugin as idle, so the next request skips the
             // EnumerationRunning wait. Callers pass false when a different scan is still running
             // and must stay tracked.
-            if (flusScanData)
+            if (flushScanData)
             {
                 ScanHelper.ScanningData.ScanRequest = null;
             }
-            // Unlike RaisePrgressChangeEvent, subscribers run synchronously on the calling thread,
+            // Unlike RaiseProgressChangeEvent, subscribers run synchronously on the calling thread,
             // after the scan state has been updated.
             OnProgressChanged?.Invoke(this, response);
         }
@@ -797,7 +797,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 }
 
                 ScanHelper.ScanningData.ScanRequest = request;
-                var tAppCrashListnerResponse = new List<RequestDetails> {
+                var appCrashListnerResponse = new List<RequestDetails> {
                         new RequestDetails {
                                 RequestId = getAppCrashRequest!.RequestDetails.RequestId,
                                 ScanSource = getAppCrashRequest.RequestDetails.ScanSource,
@@ -808,7 +808,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 // effect on the final value.
                 if (ScanHelper.ScanningData.RequestSources == null)
                     ScanHelper.ScanningData.RequestSources = new List<RequestDetails>();
-                ScanHelper.ScanningData.RequestSources = tAppCrashListnerResponse;
+                ScanHelper.ScanningData.RequestSources = appCrashListnerResponse;
                 var getAppCrashArgs = request.Arguments as GetAppCrashRequest;
                 // With no start time given, the search covers the last 7 days. The value is
                 // formatted by DateTime.ToString with the current culture.
@@ -855,19 +855,19 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             // component to set ScanReadinessCheckEvent. The result is true when the event was
             // signalled and false on timeout, so a timed-out wait makes the caller reject its
             // request.
-            bool timedOut = ScanHelper.ScanningData.ScanReadinessCheckEvent.WaitOne(TimeSpan.FromSeconds(MaximumParallelScanWaitingTimeInSecs));
+            bool signalled = ScanHelper.ScanningData.ScanReadinessCheckEvent.WaitOne(TimeSpan.FromSeconds(MaximumParallelScanWaitingTimeInSecs));
             // Wait a bit
             ScanHelper.ScanningData.ScanReadinessCheckEvent.WaitOne(TimeSpan.FromSeconds(2));
             // Close the event handle
             ScanHelper.ScanningData.ScanReadinessCheckEvent.Dispose();
             ScanHelper.ScanningData.ScanReadinessCheckEvent = null;
-            Logger.Info($"Resuming termination, with signal: {timedOut}");
+            Logger.Info($"Resuming termination, with signal: {signalled}");
             // A terminate that arrived while waiting wins over a successful signal, so the new
             // request is refused once the session is ending.
             if (Utility.Utility.isTerminated)
                 return false;
 
-            return timedOut;
+            return signalled;
         }
 
         /// <summary>
@@ -902,14 +902,14 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 }
 
                 ScanHelper.ScanningData.ScanRequest = request;
-                var tBsodListnerResponse = new List<RequestDetails>() {
+                var bsodListnerResponse = new List<RequestDetails>() {
                         new RequestDetails {
                                 RequestId = bsodArgs!.RequestDetails.RequestId,
                                 ScanSource = bsodArgs.RequestDetails.ScanSource,
                                 LaunchContext = bsodArgs.RequestDetails.LaunchContext
                             }
                  };
-                ScanHelper.ScanningData.RequestSources = tBsodListnerResponse;
+                ScanHelper.ScanningData.RequestSources = bsodListnerResponse;
                 // Marks the scan as a BSOD scan before routing, so the progress handling elsewhere
                 // can tell it apart.
                 ScanHelper.ScanningData.BsodScanInfoStatus = new BsodScanInfoStatus()
@@ -958,7 +958,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             }
 
             Logger.Info("Same scan running status: true");
-            return true; ;
+            return true;
         }
 
         /// <summary>
@@ -1024,17 +1024,17 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         {
             try
             {
-                List<RequestDetails> failedRequestDetials = new List<RequestDetails>();
-                failedRequestDetials.Add(runTestRequest.RequestDetails);
+                List<RequestDetails> failedRequestDetails = new List<RequestDetails>();
+                failedRequestDetails.Add(runTestRequest.RequestDetails);
                 // now send the error
                 MessageResponse response = new MessageResponse()
                 {
                     ErrorDetails = iswebscan ? HardwareDiagsErrorInfo.WebScanInProgress : HardwareDiagsErrorInfo.UserScanInProgress,
                     Progress = 100,
-                    RequestDetails = failedRequestDetials, //this field is used to identify to as which request ID to be responded
+                    RequestDetails = failedRequestDetails, //this field is used to identify to as which request ID to be responded
                     ResponseData = null
                 };
-                RaisePrgressChangeEvent(response);
+                RaiseProgressChangeEvent(response);
             }
             catch (Exception ex)
             {

@@ -526,7 +526,7 @@ namespace Torritix.SupportAssist.Client.DomainModel.HardwareDiags
         Task TerminateAsync(TerminateSessionRequest terminateRequest);
         Task GenerateFullSysInfoAsync(FullSysInfoRequest request);
         Task GetAppCrashAsync(GetAppCrashRequest appCrashRequest);
-        Task BSODCallAsync(BsodRequest bSODRequest);
+        Task BSODCallAsync(BsodRequest bsodRequest);
     }
 }
 
