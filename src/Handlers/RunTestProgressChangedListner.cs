@@ -1,6 +1,6 @@
 namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
 {
-    #region Using Directives using
+    #region Using Directives
 
     using System;
 
@@ -46,7 +46,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
         /// strings.
         /// </summary>
         private static string _locale { get; set; }
-        private int lastPrgoress = -1;
+        private int lastProgress = -1;
 
         #endregion
 
@@ -194,7 +194,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
         public void Report(DiagnosticProgress value)
         {
             // The lock object is static, so reports from every listener instance are processed one
-            // at a time, not just reports to this instance. The lastPrgoress check and the reset
+            // at a time, not just reports to this instance. The lastProgress check and the reset
             // of shared scanning data depend on this ordering.
             lock (syncObject)
             {
@@ -229,10 +229,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
                     // Below 100, only a progress value at or above the last one sent goes to the
                     // client. A lower value is dropped so the UI bar never moves backwards. Equal
                     // values are still sent so that changes in test details arrive.
-                    if (currentProgress.Progress < 100 && currentProgress.Progress >= lastPrgoress)
+                    if (currentProgress.Progress < 100 && currentProgress.Progress >= lastProgress)
                     {
                         ResponseHandler.SendProgressMessage(response);
-                        lastPrgoress = currentProgress.Progress;
+                        lastProgress = currentProgress.Progress;
                         return;
                     }
                     else if (currentProgress.Progress < 100)
@@ -253,7 +253,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
 
                     // Resetting to -1 lets the next run start with any progress value, including
                     // 0. Without it, a new run would be held back by the 100 of this run.
-                    lastPrgoress = -1;
+                    lastProgress = -1;
                     Helper.ScanningData.RequestSources = null;
                     Helper.ScanningData.ScanRequest = null;
 
@@ -273,7 +273,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
                         ResponseHandler.SendErrorMessageToInternalClient(Helper.ScanningData.ScanRequest, HardwareDiagsErrorInfo.DiagProgressProcessingFailed, Helper.ScanningData.RequestSources);
                         Logger.Debug("setting flow step to error in run test response.");
                         FlowManager.SignalStepStatusChaged(FlowStateSignalStatus.StepError.ToString());
-                        lastPrgoress = -1;
+                        lastProgress = -1;
                         Helper.ScanningData.RequestSources = null;
                         Helper.ScanningData.ScanRequest = null;
                         Helper.UploadDebugLogsOnFailure();
@@ -512,22 +512,22 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
         {
             Logger.Info("CreateFilteredDiagInfoFile");
 
-            string strFilteredSysInfoFilePath = DiagnosticUtility.GetHwDiagResultsFilePath(helper.ProgramDataDir, EHwDiagFileType.DiagInfo);
+            string diagInfoFilePath = DiagnosticUtility.GetHwDiagResultsFilePath(helper.ProgramDataDir, EHwDiagFileType.DiagInfo);
 
-            WriteFilteredSysInfoFile(strFilteredSysInfoFilePath, diaglog);
-            return strFilteredSysInfoFilePath;
+            WriteDiagInfoFile(diagInfoFilePath, diaglog);
+            return diagInfoFilePath;
         }
 
-        private static void WriteFilteredSysInfoFile(string filePath, DiagLog diaglog)
+        private static void WriteDiagInfoFile(string filePath, DiagLog diaglog)
         {
             StreamWriter sw = null;
             try
             {
-                XmlSerializer s = new XmlSerializer(typeof(DiagLog));
+                XmlSerializer serializer = new XmlSerializer(typeof(DiagLog));
                 // The false argument overwrites any earlier results file instead of appending to
                 // it. Errors are logged and passed on, so the caller reports an empty path.
                 sw = new StreamWriter(filePath, false);
-                s.Serialize(sw, diaglog);
+                serializer.Serialize(sw, diaglog);
                 sw.Close();
             }
             catch (Exception ex)
@@ -551,18 +551,17 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
         /// </summary>
         private static TimeType GetTimeType(DateTimeOffset dateTimeOffset) 
         {
-            var x = dateTimeOffset;
             return new TimeType 
                 { 
-                    hour = x.Hour, 
-                    minute = x.Minute, 
-                    second = x.Second, 
-                    millisecond = x.Millisecond, 
-                    month = x.Month, 
-                    day = x.Day, 
-                    year = x.Year, 
-                    utcOffset = (int)x.Offset.TotalMinutes, 
-                    Value = x.LocalDateTime 
+                    hour = dateTimeOffset.Hour, 
+                    minute = dateTimeOffset.Minute, 
+                    second = dateTimeOffset.Second, 
+                    millisecond = dateTimeOffset.Millisecond, 
+                    month = dateTimeOffset.Month, 
+                    day = dateTimeOffset.Day, 
+                    year = dateTimeOffset.Year, 
+                    utcOffset = (int)dateTimeOffset.Offset.TotalMinutes, 
+                    Value = dateTimeOffset.LocalDateTime 
         }; }
         private Device GetDevice(string DeviceID)
         {
@@ -831,7 +830,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Handlers
         private Torritix.SupportAssist.Client.DomainModel.TestsRunning GetTestRunningItem(DeviceUnderTest runningTest)
         {
             // A running test whose device is not enumerated is not shown.
-            Torritix.SupportAssist.Client.DomainModel.Device device = GetDeviceDetails(this.Helper.ScanningData.SystemInformation.DeviceListMessage.Devices, runningTest.DeviceItemId);
+            Device device = GetDeviceDetails(this.Helper.ScanningData.SystemInformation.DeviceListMessage.Devices, runningTest.DeviceItemId);
             if (device == null)
             {
                 return null;
