@@ -82,7 +82,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             {
                 MessageId = HardwareDiagsCommandTable.InitializeShimLayerforBSODCommand.MessageID,
                 Command = HardwareDiagsCommandTable.InitializeShimLayerforBSODCommand.Command,
-                Parameters = new List<System.Collections.Generic.KeyValuePair<string, object>>()
+                Parameters = new List<KeyValuePair<string, object>>()
             }, 300);
             steps.Add(initializeBSODStep);
 

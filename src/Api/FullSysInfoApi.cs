@@ -91,14 +91,14 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             List<IFlowStep> flowSteps = new List<IFlowStep>();
             // Initialization must run before collection. Each step carries 300 as the FlowStep
             // value.
-            IFlowStep step1 = new FlowStep(EHwFlowName.Initialization.ToString(), new BaseCommand()
+            IFlowStep initializeStep = new FlowStep(EHwFlowName.Initialization.ToString(), new BaseCommand()
             {
                 MessageId = HardwareDiagsCommandTable.InitializeShimLayerforFullSysInfoCommand.MessageID,
                 Command = HardwareDiagsCommandTable.InitializeShimLayerforFullSysInfoCommand.Command,
                 Parameters = new List<KeyValuePair<string, object>>()
             }, 300);
 
-            flowSteps.Add(step1);
+            flowSteps.Add(initializeStep);
             BaseCommand baseCommand = new BaseCommand()
             {
                 MessageId = HardwareDiagsCommandTable.GetFullSysInfoCommand.MessageID,
@@ -106,8 +106,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                 Arguments = message.Arguments
             };
 
-            IFlowStep step4 = new FlowStep(EHwFlowName.RunSyncForFullSysInfo.ToString(), baseCommand, 300);
-            flowSteps.Add(step4);
+            IFlowStep getFullSysInfoStep = new FlowStep(EHwFlowName.RunSyncForFullSysInfo.ToString(), baseCommand, 300);
+            flowSteps.Add(getFullSysInfoStep);
             FlowManager.Start(flowSteps, MessageRouter);
         }
 
@@ -177,7 +177,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             // and no success response is sent.
             if (!(fullSysInfo == null || !fullSysInfo.Any()))
             {
-                FullSysInfo sas = new FullSysInfo();
+                FullSysInfo saSysInfo = new FullSysInfo();
                 DeviceData.Clear();
                 Tests.Clear();
                 Softwares.Clear();
@@ -189,17 +189,17 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                 // A first entry without OperatingSystemDetails gives no software.
                 GetOperatingSystem(fullSysInfo.FirstOrDefault()?.OperatingSystemDetails?.Softwares);
                 GetAlertDetails(fullSysInfo.FirstOrDefault()?.AlertDetails);
-                sas.SchemaVersion = "1.0";
-                sas.Devices = DeviceData;
-                sas.Tests = Tests;
-                sas.OperatingSystem = Softwares;
-                sas.AlertDetails = Alerts;
-                sas.FinalElement = true;
+                saSysInfo.SchemaVersion = "1.0";
+                saSysInfo.Devices = DeviceData;
+                saSysInfo.Tests = Tests;
+                saSysInfo.OperatingSystem = Softwares;
+                saSysInfo.AlertDetails = Alerts;
+                saSysInfo.FinalElement = true;
                 InstallDetails installDetails = Helper.DataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 string path = DiagnosticUtility.GetHwDiagResultsFilePath(installDetails.ProgramDataDir, EHwDiagFileType.SupportAssistJson);
                 // The response path is computed the same way that CreateFullSysInfoFile computes
                 // its own path, so the reported path matches the file actually written.
-                CreateFullSysInfoFile(sas, installDetails);
+                CreateFullSysInfoFile(saSysInfo, installDetails);
                 SendFullSysInfoResponse(true, null, path);
             }
         }
@@ -253,7 +253,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         /// <returns>Sorted softwares</returns>
         private static List<Software> GetSortediDiagSoftwares(List<Software> iDiagSoftwares)
         {
-            var iDiagOs = iDiagSoftwares.OrderBy(x => x.Description).ToList();
+            var sortedSoftwares = iDiagSoftwares.OrderBy(x => x.Description).ToList();
             // The loop sorts the children of every entry in place, so the returned list ordered by
             // Description carries sorted Capability, SoftwareAttributes and Properties even though
             // it is a separate list.
@@ -274,7 +274,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                     software.Properties = SortiDiagProperties(software.Properties.OrderBy(x => x.Name).ToList());
                 }
             }
-            return iDiagOs;
+            return sortedSoftwares;
         }
 
         /// <summary>
@@ -282,12 +282,12 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         /// </summary>
         /// <param name="iDiagDevices">Devices list</param>
         /// <returns>Sorted Devices</returns>
-        private static List<Torritix.SupportAssist.Client.DomainModel.FullSysInfo.FullEnumerationData> GetSortedIDiagDevice(List<Torritix.SupportAssist.Client.DomainModel.FullSysInfo.FullEnumerationData> iDiagDevices)
+        private static List<FullEnumerationData> GetSortedIDiagDevice(List<FullEnumerationData> iDiagDevices)
         {
-            var iDiagD = iDiagDevices.OrderBy(x => x.Name).ToList();
+            var sortedDevices = iDiagDevices.OrderBy(x => x.Name).ToList();
             // Iterating the original list is enough here: the ordered copy holds the same device
             // objects, so the in-place sorts below reach the returned list too.
-            foreach (Torritix.SupportAssist.Client.DomainModel.FullSysInfo.FullEnumerationData device in iDiagDevices)
+            foreach (FullEnumerationData device in iDiagDevices)
             {
                 if (device.Capability != null && device.Capability.Count > 0)
                 {
@@ -304,7 +304,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                     device.ApplicableTest.Sort();
                 }
             }
-            return iDiagD;
+            return sortedDevices;
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         /// <returns>sorted tests</returns>
         private static List<Tests> GetSortedIDiagTests(List<Tests> iDiagTests)
         {
-            var iDiagT = iDiagTests.OrderBy(x => x.Name).ToList();
+            var sortedTests = iDiagTests.OrderBy(x => x.Name).ToList();
             // Same pattern as devices: the ordered copy shares the Tests objects, so sorting their
             // capabilities and parameter values here shows up in the returned list.
             foreach (Tests tests in iDiagTests)
@@ -332,7 +332,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                     }
                 }
             }
-            return iDiagT;
+            return sortedTests;
         }
 
         /// <summary>
@@ -436,10 +436,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         {
             if (!(operatingSystems == null || operatingSystems.Count == 0))
             {
-                List<SoftwareType>.Enumerator enumerator = operatingSystems.GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (SoftwareType current in operatingSystems)
                 {
-                    SoftwareType current = enumerator.Current;
                     Software software = new Software()
                     {
                         Capability = current.Capability,
@@ -472,11 +470,9 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         {
             if (testsInfo != null && testsInfo.Count != 0)
             {
-                List<TestInfo>.Enumerator enumerator = testsInfo.GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (TestInfo current in testsInfo)
                 {
-                    TestInfo current = enumerator.Current;
-                    Tests.Add(new Torritix.SupportAssist.Client.DomainModel.FullSysInfo.Tests
+                    Tests.Add(new Tests
                     {
                         Description = current.Description,
                         GUID = current.Guid.ToString(),
@@ -503,10 +499,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                 return null;
             }
             List<Parameters> saParameters = new List<Parameters>();
-            List<ShimLayer.Parameters>.Enumerator enumerator = parameters.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (ShimLayer.Parameters current in parameters)
             {
-                ShimLayer.Parameters current = enumerator.Current;
                 saParameters.Add(new Parameters()
                 {
                     Description = current.Description,
@@ -525,13 +519,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         /// <param name="devices">Devices list</param>
         private void GetDeviceFlatDetails(List<FullSysInfoData> devices)
         {
-            List<FullSysInfoData> list = devices;
-            if (list != null && list.Count != 0)
+            if (devices != null && devices.Count != 0)
             {
-                List<FullSysInfoData>.Enumerator enumerator = list.GetEnumerator();
-                while (enumerator.MoveNext())
+                foreach (FullSysInfoData current in devices)
                 {
-                    FullSysInfoData current = enumerator.Current;
                     FullEnumerationData device = new FullEnumerationData()
                     {
                         Capability = current.Capability,
@@ -570,10 +561,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                 return null;
             }
             List<Property> list = new List<Property>();
-            List<ShimLayer.Property>.Enumerator enumerator = properties.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (ShimLayer.Property current in properties)
             {
-                ShimLayer.Property current = enumerator.Current;
                 list.Add(new Property()
                 {
                     DataType = current.DataType.ToString(),

@@ -117,7 +117,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                     MessageId = HardwareDiagsCommandTable.InitializeShimLayerforEnumerationCommand.MessageID,
                     Command = HardwareDiagsCommandTable.InitializeShimLayerforEnumerationCommand.Command,
                     Parameters = new List<KeyValuePair<string, object>>()
-                }, 120);
+                }, HardwareDiagsApi.NamePipeConnectionTimeOutInSecs);
                 flowSteps.Add(initializeShimStep);
             }
 

@@ -201,7 +201,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
         {
             var arg = message.Arguments as RunTestArgs;
             var parentHandle = new IntPtr(arg.ParentHandle);
-            var executer = new RunTestProgressChangedListner(Helper, FlowManager, ResponseHandler, arg.Language);
+            var progressListener = new RunTestProgressChangedListner(Helper, FlowManager, ResponseHandler, arg.Language);
             var args = new DiagnosisArgs()
             {
                 AppLangToken = arg.Language,
@@ -226,7 +226,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             // A new token for each run; TerminateApi cancels it to stop a running test. It blocks
             // until the shim finishes or throws.
             Helper.ScanningData.CancellationToken = new CancellationTokenSource();
-            _shimLayerRunDiagnostics.RunScriptAsync(scriptList, executer, args, isTestMode, Helper.ScanningData.CancellationToken.Token).ConfigureAwait(false).GetAwaiter().GetResult();
+            _shimLayerRunDiagnostics.RunScriptAsync(scriptList, progressListener, args, isTestMode, Helper.ScanningData.CancellationToken.Token).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         /// <summary>

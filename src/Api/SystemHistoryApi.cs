@@ -119,7 +119,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
                     return;
                 }
 
-                ((ICentralDataStore)Helper.DataStore).SaveAppCrashDetailsAsync(appcrashDetails).ConfigureAwait(false).GetAwaiter().GetResult();
+                Helper.DataStore.SaveAppCrashDetailsAsync(appcrashDetails).ConfigureAwait(false).GetAwaiter().GetResult();
                 Logger.Info("Data saved for SaveAppCrashDetails");
                 CreateSystemHistoryActivityLogs(null, appcrashDetails, ESystemScan.AppCrashError.ToString(), "AppCrashDetails", "AppCrash_", Helper.DataStore);
                 
@@ -151,13 +151,13 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Api
             DeviceDetails deviceDetails = dataStore.GetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
             WarrantyDetails warrantyDetails = dataStore.GetWarrantyAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
-            string value = dataStore.GetAppSettingsValueAsync(EAppSetting.UserConsent).ConfigureAwait(false).GetAwaiter().GetResult();
+            string userConsent = dataStore.GetAppSettingsValueAsync(EAppSetting.UserConsent).ConfigureAwait(false).GetAwaiter().GetResult();
             // An empty setting counts as false. A value that is not "true" or "false" makes
             // Convert.ToBoolean throw.
-            bool isUserConsented = !string.IsNullOrEmpty(value) && Convert.ToBoolean(value.ToLower());
+            bool isUserConsented = !string.IsNullOrEmpty(userConsent) && Convert.ToBoolean(userConsent.ToLower());
 
-            string value1 = dataStore.GetAppSettingsValueAsync(EAppSetting.EULAAccepted).ConfigureAwait(false).GetAwaiter().GetResult();
-            bool isEulaAccepted = !string.IsNullOrEmpty(value1) && Convert.ToBoolean(value1.ToLower());
+            string eulaAccepted = dataStore.GetAppSettingsValueAsync(EAppSetting.EULAAccepted).ConfigureAwait(false).GetAwaiter().GetResult();
+            bool isEulaAccepted = !string.IsNullOrEmpty(eulaAccepted) && Convert.ToBoolean(eulaAccepted.ToLower());
 
             var registration = dataStore.GetRegistrationDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
             bool isRegistered = registration != null && !registration.IsAnonymousRegistration && !string.IsNullOrEmpty(registration.RegistrationId);
