@@ -32,7 +32,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         /// <summary>
         /// hardwarescan logger instance
         /// </summary>
-        private readonly ILogger Logger = LogManager.GetLogger(typeof(DiagsBaseHandler), (string)null);
+        private readonly ILogger Logger = LogManager.GetLogger(typeof(DiagsBaseHandler));
 
         /// <summary>
         /// constructor for hardwarescan handler

@@ -28,7 +28,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
 
         private readonly IMessageRouterManager MessageRouter;
 
-        private readonly ResponseHandler ResponseListner;
+        private readonly ResponseHandler ResponseHandler;
 
         public ICentralDataStore DataStore => (PluginResolver.GetExternalPlugin(PluginAgent, typeof(ICentralDataStore)) as ICentralDataStore);
         /// <summary>
@@ -40,7 +40,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
 
         public HardwareScanningInfo ScanningData { get; set; }
 
-        public HardwareScanDiagHelper(IFlowManager flowManager, IMessageRouterManager messageRouterManager, IPluginResolver pluginResolver, ResponseHandler responseHandler, HardwareScanningInfo iDiagsScannigData)
+        public HardwareScanDiagHelper(IFlowManager flowManager, IMessageRouterManager messageRouterManager, IPluginResolver pluginResolver, ResponseHandler responseHandler, HardwareScanningInfo scanningData)
         {
             // Removing before adding keeps the handler attached only once if the same flow manager
             // instance is handed to another helper construction.
@@ -48,8 +48,8 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
             flowManager.OnScanStatusChanged += OnScanStatusChanged;
             MessageRouter = messageRouterManager;
             PluginResolver = pluginResolver;
-            ResponseListner = responseHandler;
-            ScanningData = iDiagsScannigData;
+            ResponseHandler = responseHandler;
+            ScanningData = scanningData;
             DeviceIndexMapping = new Dictionary<string, int>();
             DeviceCounter = 1;
         }
@@ -201,7 +201,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                 return false;
             }
             bool requestRemoved = false;
-            if(status.completedReason == ECompletedReason.TIMEOUT) // when execution of a y flow step took more time this is seen.
+            if(status.completedReason == ECompletedReason.TIMEOUT) // when execution of any flow step took more time this is seen.
             {
                 HandleStepTimeOutEvent(status.flowStepName);
                 ScanningData.ScanRequest = null;
@@ -252,7 +252,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
                     default:
                         break;
                 }
-                this.ResponseListner.SendErrorMessageToInternalClient(ScanningData.ScanRequest, errorDetails, ScanningData.RequestSources);                
+                this.ResponseHandler.SendErrorMessageToInternalClient(ScanningData.ScanRequest, errorDetails, ScanningData.RequestSources);                
             }
             UploadDebugLogsOnFailure();
         }

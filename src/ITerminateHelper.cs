@@ -9,7 +9,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
     public interface ITerminateHelper
     {        
         event EventHandler<TerminateReason> OnSessionTerminated;
-        bool InitializeTimer(IHardwareScanDiagHelper idiagshelperobj, DomainModel.IArguments terminateRequestArgs);
+        bool InitializeTimer(IHardwareScanDiagHelper hardwareScanDiagHelper, DomainModel.IArguments terminateRequestArgs);
 
         bool StopTerminateTimer();
     }

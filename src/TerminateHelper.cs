@@ -28,12 +28,12 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         /// Initializes timer for the diag plugin
         /// </summary>
         /// <returns></returns>
-        public bool InitializeTimer(IHardwareScanDiagHelper idiagshelperobj, IArguments terminateRequestArgs)
+        public bool InitializeTimer(IHardwareScanDiagHelper hardwareScanDiagHelper, IArguments terminateRequestArgs)
         {
             // The argument must be TerminateSessionArgs; anything else makes terminateRequest null
             // and the next line throws.
             var terminateRequest = terminateRequestArgs as TerminateSessionArgs; 
-            Helper = idiagshelperobj;
+            Helper = hardwareScanDiagHelper;
             // A second call without stopping first replaces the field while the old timer still
             // runs and can fire.
             StartTimer(terminateRequest.TimeOutInSecs);
@@ -52,14 +52,13 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags
         }
 
         /// <summary>
-        /// The value is treated as seconds despite the parameter name; for example 300 gives an
-        /// interval of 300000 ms.
+        /// For example 300 seconds give an interval of 300000 ms.
         /// </summary>
-        private void StartTimer(int timeoutInMinutes)
+        private void StartTimer(int timeoutInSeconds)
         {
-            Logger.Debug("starting termination timer with wait period in seconds" + timeoutInMinutes.ToString());
+            Logger.Debug("starting termination timer with wait period in seconds" + timeoutInSeconds.ToString());
             _stepTimer = new System.Timers.Timer();
-            _stepTimer.Interval = TimeSpan.FromSeconds(timeoutInMinutes).TotalMilliseconds;
+            _stepTimer.Interval = TimeSpan.FromSeconds(timeoutInSeconds).TotalMilliseconds;
             _stepTimer.Elapsed += OnTimerElapsed;
             _stepTimer.Enabled = true;
             _stepTimer.Start();

@@ -15,10 +15,10 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Data
     {
         SystemInformation _systemInformation = new SystemInformation();
         BsodScanInfoStatus _bsodScanInfoStatus = new BsodScanInfoStatus();
-        BaseCommand _agentRequest;
+        BaseCommand _scanRequest;
         MessageResponse _recentResponseData;
-        List<RequestDetails> _requestSource = new List<RequestDetails>();
-        EEnumerationType _enumerationMode;
+        List<RequestDetails> _requestSources = new List<RequestDetails>();
+        EEnumerationType _enumerationType;
         bool _isIdiagInitialized;
         CancellationTokenSource _cancelTokenSource;
 
@@ -101,14 +101,14 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Data
             {
                 lock (SyncObject)
                 {
-                    return _enumerationMode;
+                    return _enumerationType;
                 }
             }
             set
             {
                 lock (SyncObject)
                 {
-                    _enumerationMode = value;
+                    _enumerationType = value;
                 }
             }
         }
@@ -117,14 +117,14 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Data
             get {
                 lock (SyncObject)
                 {
-                    return _agentRequest;
+                    return _scanRequest;
                 }
             }
             set
             {
                 lock (SyncObject)
                 {
-                    _agentRequest = value;
+                    _scanRequest = value;
                 }
             }
         }
@@ -135,14 +135,14 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Data
             get {
                 lock (SyncObject)
                 {
-                    return _requestSource;
+                    return _requestSources;
                 }
             }
             set
             {
                 lock (SyncObject)
                 {
-                    _requestSource = value;
+                    _requestSources = value;
                 }
             }
         }
