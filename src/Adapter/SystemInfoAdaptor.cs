@@ -270,7 +270,6 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Adapter
                 return propertyList.ToArray();
             }
 
-            propertyList = new List<PropertyType>();
             foreach (var prop in properties)
             {
                 propertyList.Add(GetPropertyType(prop));

@@ -30,7 +30,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Data
         /// Static, so every instance that keeps the default FinalProgressReceived waits on and
         /// signals the same event.
         /// </summary>
-        private static readonly AutoResetEvent autoResetEvent = new AutoResetEvent(false);
+        private static readonly AutoResetEvent finalProgressReceivedEvent = new AutoResetEvent(false);
         /// <summary>
         /// Not guarded by the lock; BsodApi replaces the whole list rather than editing it in
         /// place.
@@ -146,7 +146,7 @@ namespace Torritix.SupportAssist.Client.Plugin.HardwareDiags.Data
                 }
             }
         }
-        public AutoResetEvent FinalProgressReceived { get; set; }=autoResetEvent;
+        public AutoResetEvent FinalProgressReceived { get; set; }=finalProgressReceivedEvent;
 
         public MessageResponse RecentResponseData
         {
